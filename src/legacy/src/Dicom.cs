@@ -2,7 +2,6 @@ using Dicom;
 using Dicom.Imaging;
 using Dicom.Log;
 using Dicom.Network;
-using Dicom.Serialization;
 using Lormebex.Util;
 using System;
 using System.Collections;

@@ -1,0 +1,12 @@
+namespace Dicom
+{
+    public class MeasurementBoxDicom
+    {
+        public string Name { get; }
+
+        public MeasurementBoxDicom(string name)
+        {
+            Name = name;
+        }
+    }
+}
