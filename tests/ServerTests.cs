@@ -1,6 +1,8 @@
 using Dicom;
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -117,5 +119,29 @@ public class ServerTests : IDisposable
         Assert.NotEqual(0, store.exitCode);
         Assert.Contains("0x110", store.output);
         Assert.Empty(Directory.GetFiles(".", "*_001.*"));
+    }
+
+    static string Sequence(string tag, params string[] items) =>
+        "(" + tag + ") SQ\n" + string.Concat(items.Select(item => "(fffe,e000) -\n" + item + "\n(fffe,e00d) -\n")) + "(fffe,e0dd) -";
+
+    static string Concept(string meaning) => Sequence("0040,a043", "(0008,0104) LO [" + meaning + "]");
+
+    static string Num(string meaning, string value, string unit) => "(0040,a040) CS [NUM]\n" + Concept(meaning) + "\n" +
+        Sequence("0040,a300", Sequence("0040,08ea", "(0008,0104) LO [" + unit + "]") + "\n(0040,a30a) DS [" + value + "]");
+
+    [Fact]
+    public void ReportMeasurementsReachUpdateMeasurementsValuesByBoxName()
+    {
+        Hashtable measurements = null;
+        server.UpdateMeasurementsValues += m => measurements = m;
+        server.ServerListen(port, "LORMEBEX", dir);
+        Assert.Equal(0, Store(Make("(0008,0016) UI =ComprehensiveSRStorage\n(0008,0018) UI [1.2.3.7]\n(0040,a040) CS [CONTAINER]\n" +
+            Concept("Report") + "\n" + Sequence("0040,a730", "(0040,a040) CS [CONTAINER]\n" + Concept("Fetal Biometry") + "\n" + Sequence("0040,a730",
+            Num("Biparietal Diameter", "45.2", "mm"), Num("Femur Length", "30", "mm"), Num("Cephalic Index", "80", "%"))))).exitCode);
+        Assert.Equal(new[] { "Biparietal Diameter", "Femur Length" }, measurements.Keys.Cast<string>().OrderBy(k => k));
+        var bpd = (Hashtable)measurements["Biparietal Diameter"];
+        Assert.Equal(("45.2", "mm", "BPD"), (bpd["value"], bpd["unit"], ((List<MeasurementBoxDicom>)bpd["measureBox"])[0].Name));
+        Assert.Equal("Humerus length", MeasurementsBoxDicom.GetKeyForMeasurementName("HL"));
+        Assert.Null(MeasurementsBoxDicom.GetKeyForMeasurementName("XYZ"));
     }
 }

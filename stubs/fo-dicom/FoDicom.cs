@@ -1,7 +1,5 @@
-// Stand-in for fo-dicom 4.x (namespaces Dicom, Dicom.Network, Dicom.Imaging, Dicom.Log), which no registry here
-// serves: only the members that Dicom.cs calls. A TCP listener and the DICOM upper layer with C-ECHO and C-STORE;
-// Implicit and Explicit VR Little Endian data sets; Part 10 files; pixel data frames and a plain renderer for
-// uncompressed MONOCHROME1/2 (8 or 16 bit, frame min..max to 0..255) and 8-bit RGB images that throws for others.
+// Stand-in for fo-dicom 4.x, which no registry here serves: only the members that Dicom.cs calls, doing the
+// DICOM upper layer, C-ECHO, C-STORE, data sets, Part 10 files and a plain renderer for uncompressed images.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +10,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -157,7 +154,6 @@ namespace Dicom
 
         static string Attributes(DicomDataset dataset) => string.Concat(dataset.Items.Select(e => $"<DicomAttribute tag=\"{e.Key:X8}\">" +
             (e.Value is DicomSequence sequence ? string.Concat(sequence.Select(item => "<Item>" + Attributes(item) + "</Item>"))
-            : e.Value is byte[] v && v.All(c => c == 0 || c >= 32 && c < 127) ? "<Value>" + SecurityElement.Escape(dataset.Get<string>(e.Key)) + "</Value>"
             : "<InlineBinary>" + Convert.ToBase64String((byte[])e.Value) + "</InlineBinary>") + "</DicomAttribute>"));
     }
 }

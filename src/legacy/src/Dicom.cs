@@ -253,6 +253,12 @@ namespace Dicom
             if (UserState is Server)
             {
                 (UserState as Server).ReceiveImages();
+                if (request.Dataset.Contains(DicomTag.ContentSequence))
+                {
+                    Hashtable measurements = new Hashtable();
+                    walkAllDicomSequences(request.Dataset.Get<DicomSequence>(DicomTag.ContentSequence), measurements);
+                    (UserState as Server).updateMeasurements(measurements);
+                }
             }
             
             DicomXML.WriteToXml(request.File.Dataset);
