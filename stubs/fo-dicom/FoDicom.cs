@@ -245,7 +245,7 @@ namespace Dicom.Network
                         new Thread(service.Run) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException) { server.IsListening = false; }
+                catch (Exception) { server.IsListening = false; }
             }) { IsBackground = true }.Start();
             return server;
         }
