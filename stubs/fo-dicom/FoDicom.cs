@@ -106,7 +106,8 @@ namespace Dicom
         {
             var meta = new[] { Element(0x01, "OB", new byte[] { 0, 1 }), Element(0x02, "UI", Uid(SOPClass)), Element(0x03, "UI", Uid(SOPInstance)),
                 Element(0x10, "UI", Uid(Dataset.Syntax.UID)), Element(0x12, "UI", Uid(DicomUID.Implementation)) }.SelectMany(e => e).ToArray();
-            File.WriteAllBytes(path, new byte[128].Concat(Encoding.ASCII.GetBytes("DICM")).Concat(Element(0, "UL", BitConverter.GetBytes(meta.Length))).Concat(meta).Concat(Raw).ToArray());
+            File.WriteAllBytes(path, new byte[128].Concat(Encoding.ASCII.GetBytes("DICM")).Concat(Element(0, "UL", BitConverter.GetBytes(meta.Length))).Concat(meta).ToArray());
+            using (var file = new FileStream(path, FileMode.Append)) file.Write(Raw, 0, Raw.Length);
         }
 
         static byte[] Element(byte element, string vr, byte[] value) => new byte[] { 2, 0, element, 0 }.Concat(Encoding.ASCII.GetBytes(vr))
