@@ -1,5 +1,4 @@
-// Stand-in for fo-dicom 4.x, which no registry here serves: only the members that Dicom.cs calls, doing the
-// DICOM upper layer, C-ECHO, C-STORE, data sets, Part 10 files and a plain renderer for uncompressed images.
+// Stand-in for fo-dicom 4.x, which no registry here serves: only the members that Dicom.cs calls, doing their work.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,8 +42,8 @@ namespace Dicom
             return Read(b, ref p, b.Length, isExplicit);
         }
 
-        // Reads elements from p up to end, or up to an item delimiter; a value of undefined length, or one that
-        // begins with an item tag, is a sequence; encapsulated pixel data is kept as its fragments.
+        // Reads up to end or an item delimiter; an undefined length or a leading item tag makes a sequence,
+        // but encapsulated pixel data is kept as its fragments.
         internal static DicomDataset Read(byte[] b, ref int p, int end, bool isExplicit)
         {
             var dataset = new DicomDataset();
@@ -330,11 +329,7 @@ namespace Dicom.Network
                     byte[] header = Read(6), b = Read(BigEndian(header, 2, 4));
                     if (header[0] == 1) provider.OnReceiveAssociationRequestAsync(Associate(b)).Wait();
                     else if (header[0] == 5) provider.OnReceiveAssociationReleaseRequestAsync().Wait();
-                    else if (header[0] == 7)
-                    {
-                        provider.OnReceiveAbort((DicomAbortSource)b[2], (DicomAbortReason)b[3]);
-                        done = true;
-                    }
+                    else if (header[0] == 7) provider.OnReceiveAbort((DicomAbortSource)b[2], (DicomAbortReason)b[3]);
                     else if (header[0] == 4)
                         for (int p = 0; p < b.Length; p += 4 + BigEndian(b, p, 4))
                         {
@@ -434,7 +429,7 @@ namespace Dicom.Imaging
             Width = dataset.US(DicomTag.Columns),
             Height = dataset.US(DicomTag.Rows),
             BitsAllocated = dataset.US(DicomTag.BitsAllocated),
-            SamplesPerPixel = dataset.Contains(DicomTag.SamplesPerPixel) ? dataset.US(DicomTag.SamplesPerPixel) : 1,
+            SamplesPerPixel = dataset.US(DicomTag.SamplesPerPixel),
             NumberOfFrames = dataset.Contains(DicomTag.NumberOfFrames) ? int.Parse(dataset.Get<string>(DicomTag.NumberOfFrames)) : 1
         };
 
@@ -468,7 +463,7 @@ namespace Dicom.Imaging
             string photometric = dataset.Get<string>(DicomTag.PhotometricInterpretation);
             bool rgb = photometric == "RGB" && pd.BitsAllocated == 8;
             if (dataset.Syntax.IsEncapsulated || !rgb && !(photometric.StartsWith("MONOCHROME") && (pd.BitsAllocated == 8 || pd.BitsAllocated == 16)))
-                throw new NotSupportedException(photometric + " " + pd.BitsAllocated + " bit in " + dataset.Syntax.UID);
+                throw new NotSupportedException(photometric + " in " + dataset.Syntax.UID);
             byte[] data = pd.GetFrame(frame).Data;
             var values = Enumerable.Range(0, data.Length * 8 / pd.BitsAllocated).Select(i => pd.BitsAllocated == 16 ? BitConverter.ToUInt16(data, 2 * i) : data[i]).ToArray();
             int min = rgb ? 0 : values.Min(), range = rgb ? 255 : Math.Max(1, values.Max() - min);

@@ -5,7 +5,7 @@ namespace Lormebex.Util
 {
     public static class Util
     {
-        // Debug build: writes the message or exception to standard error; Release build: nothing.
+        // Writes the message or exception to standard error in a Debug build only.
         [Conditional("DEBUG")]
         public static void showErrorIfDebug(object message)
         {
