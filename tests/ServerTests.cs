@@ -42,12 +42,12 @@ public class ServerTests : IDisposable
         return path + ".dcm";
     }
 
-    // MONOCHROME2, 8 bit; pixel (frame, row) = row * 30 + frame.
-    static string Image(string uid, int rows, int columns, int frames) => Make(
+    // MONOCHROME2, 8 or 16 bit; pixel (frame, row) = row * 30 + frame.
+    static string Image(string uid, int rows, int columns, int frames, int bits = 8) => Make(
         "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [" + uid + "]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n" +
         "(0028,0008) IS [" + frames + "]\n(0028,0010) US " + rows + "\n(0028,0011) US " + columns + "\n" +
-        "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n(7fe0,0010) OB " +
-        string.Join("\\", Enumerable.Range(0, rows * columns * frames).Select(i => (i / columns % rows * 30 + i / (rows * columns)).ToString("x2"))));
+        "(0028,0100) US " + bits + "\n(0028,0101) US " + bits + "\n(0028,0102) US " + (bits - 1) + "\n(0028,0103) US 0\n(7fe0,0010) O" + (bits == 8 ? "B " : "W ") +
+        string.Join("\\", Enumerable.Range(0, rows * columns * frames).Select(i => (i / columns % rows * 30 + i / (rows * columns)).ToString("x" + bits / 4))));
 
     [Fact]
     public void EchoIsAnsweredForTheServersAEOnly()
@@ -78,11 +78,11 @@ public class ServerTests : IDisposable
     public void MultiFrameImageAlsoGetsAnUprightAvi()
     {
         server.ServerListen(port, "LORMEBEX", dir);
-        Assert.Equal(0, Store(Image("1.2.3.3", 6, 4, 3)).exitCode);
+        Assert.Equal(0, Store(Image("1.2.3.3", 6, 4, 3, 16)).exitCode);
         var avi = File.ReadAllBytes(Directory.GetFiles(dir, "*.avi").Single());
         Assert.Equal(3, BitConverter.ToInt32(avi, 48));
-        // The first frame is a bottom-up DIB: its first row is the image's last.
-        Assert.Equal(5 * 30, avi[232]);
+        // The first frame is a bottom-up DIB: its first row is the image's last, the brightest.
+        Assert.Equal(255, avi[232]);
     }
 
     [Fact]

@@ -416,28 +416,18 @@ namespace Dicom.Log
 
 namespace Dicom.Imaging
 {
-    public class PixelFrame { public byte[] Data; }
-
     public class DicomPixelData
     {
-        DicomDataset dataset;
         public int Width, Height, NumberOfFrames, SamplesPerPixel, BitsAllocated;
 
         public static DicomPixelData Create(DicomDataset dataset, bool newPixelData = false) => new DicomPixelData
         {
-            dataset = dataset,
             Width = dataset.US(DicomTag.Columns),
             Height = dataset.US(DicomTag.Rows),
             BitsAllocated = dataset.US(DicomTag.BitsAllocated),
             SamplesPerPixel = dataset.US(DicomTag.SamplesPerPixel),
             NumberOfFrames = dataset.Contains(DicomTag.NumberOfFrames) ? int.Parse(dataset.Get<string>(DicomTag.NumberOfFrames)) : 1
         };
-
-        public PixelFrame GetFrame(int frame)
-        {
-            int size = Width * Height * SamplesPerPixel * BitsAllocated / 8;
-            return new PixelFrame { Data = new ArraySegment<byte>(dataset.Get<byte[]>(DicomTag.PixelData), frame * size, size).ToArray() };
-        }
     }
 
     public class RenderedImage
@@ -464,10 +454,10 @@ namespace Dicom.Imaging
             bool rgb = photometric == "RGB" && pd.BitsAllocated == 8;
             if (dataset.Syntax.IsEncapsulated || !rgb && !(photometric.StartsWith("MONOCHROME") && (pd.BitsAllocated == 8 || pd.BitsAllocated == 16)))
                 throw new NotSupportedException(photometric + " in " + dataset.Syntax.UID);
-            byte[] data = pd.GetFrame(frame).Data;
-            var values = Enumerable.Range(0, data.Length * 8 / pd.BitsAllocated).Select(i => pd.BitsAllocated == 16 ? BitConverter.ToUInt16(data, 2 * i) : data[i]).ToArray();
-            int min = rgb ? 0 : values.Min(), range = rgb ? 255 : Math.Max(1, values.Max() - min);
             int w = pd.Width, h = pd.Height, s = pd.SamplesPerPixel;
+            byte[] data = dataset.Get<byte[]>(DicomTag.PixelData);
+            var values = Enumerable.Range(frame * w * h * s, w * h * s).Select(i => pd.BitsAllocated == 16 ? BitConverter.ToUInt16(data, 2 * i) : data[i]).ToArray();
+            int min = rgb ? 0 : values.Min(), range = rgb ? 255 : Math.Max(1, values.Max() - min);
             var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb);
             var bits = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
             var rows = new byte[bits.Stride * h];

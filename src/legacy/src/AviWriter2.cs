@@ -6,8 +6,8 @@ using System.Text;
 
 namespace Dicom
 {
-    // Writes an uncompressed AVI: RIFF 'AVI ', hdrl (avih, strl with strh and strf), movi with one
-    // '00db' 24-bit DIB chunk a frame, idx1. Each frame is the Bitmap's rows as they stand in memory.
+    // Writes an uncompressed AVI: RIFF 'AVI ', hdrl, movi with a '00db' 24-bit DIB chunk a frame, idx1.
+    // Each frame is the Bitmap as drawn, its rows bottom-up as a DIB has them.
     public class AviWriter2
     {
         BinaryWriter writer;
@@ -30,7 +30,8 @@ namespace Dicom
         {
             var bits = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             byte[] data = new byte[frameSize];
-            Marshal.Copy(bits.Scan0, data, 0, frameSize);
+            for (int y = 0; y < height; y++)
+                Marshal.Copy(bits.Scan0 + (height - 1 - y) * bits.Stride, data, y * bits.Stride, bits.Stride);
             bitmap.UnlockBits(bits);
             Write("00db", frameSize);
             writer.Write(data);

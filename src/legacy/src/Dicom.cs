@@ -355,9 +355,7 @@ namespace Dicom
 
             for (int f = 0; f < pd.NumberOfFrames; f++)
             {
-                byte[] data = pd.GetFrame(f).Data;
-
-                ByteArrayToBitmap(imageFrame, data, pd.Width, pd.Height, PixelFormat.Format8bppIndexed);
+                using (Graphics g = Graphics.FromImage(imageFrame)) g.DrawImage(new DicomImage(dataset, f).RenderImage().As<Bitmap>(), 0, 0, pd.Width, pd.Height);
                 aviManager.AddFrame();
 
             }
