@@ -65,9 +65,11 @@ public class ServerTests : IDisposable
         server.ServerListen(port, "LORMEBEX", dir);
         string image = Image("1.2.3.1", 8, 8, 1);
         Assert.Equal(0, Store(image, Image("1.2.3.2", 8, 8, 1)).exitCode);
+        Assert.Equal(0, Store(Image("1.2.3.8", 8, 8, 1)).exitCode);
         var saved = Directory.GetFiles(dir, "*.dcm").OrderBy(f => f).ToArray();
-        Assert.Matches(@"/\d\d_\d\d_\d\d_\d\d_\d\d_\d\d_001\.dcm$", saved[0]);
-        Assert.EndsWith("_002.dcm", saved[1]);
+        Assert.Matches(@"/\d\d_\d\d_\d\d_\d\d_\d\d_\d\d_\d\d\d\.dcm$", saved[0]);
+        var numbers = saved.Select(f => int.Parse(f.Substring(f.Length - 7, 3))).ToArray();
+        Assert.Equal(Enumerable.Range(numbers[0], 3), numbers);
         Assert.Contains("[1.2.3.1]", Run("dcmdump", "+P SOPInstanceUID " + saved[0]).output);
         Assert.Equal(Run("dcmdump", "+L +P PixelData " + image).output, Run("dcmdump", "+L +P PixelData " + saved[0]).output);
         using (var jpg = new Bitmap(Path.ChangeExtension(saved[0], "jpg")))
@@ -111,11 +113,13 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
-    public void WithoutADirectoryTheStoreFailsAndNothingIsWritten()
+    public void WithoutAWritableDirectoryTheStoreFailsAndNothingIsWritten()
     {
         server.ServerListen(port, "LORMEBEX", "");
         Assert.Contains("0x110", Store(Image("1.2.3.6", 8, 8, 1)).output);
-        Assert.Empty(Directory.GetFiles(".", "*_001.*"));
+        Assert.Empty(Directory.GetFiles(".", "*_???.*"));
+        server.tempPathForImages = "/proc";
+        Assert.Contains("0x110", Store(Image("1.2.3.8", 8, 8, 1)).output);
     }
 
     static string Sequence(string tag, params string[] items) =>
@@ -133,10 +137,11 @@ public class ServerTests : IDisposable
         server.UpdateMeasurementsValues += m => measurements = m;
         server.ServerListen(port, "LORMEBEX", dir);
         Assert.Equal(0, Store(Make("(0008,0016) UI =ComprehensiveSRStorage\n(0008,0018) UI [1.2.3.7]\n(0040,a040) CS [CONTAINER]\n" +
-            Concept("Report") + "\n" + Sequence("0040,a730", "(0040,a040) CS [CONTAINER]\n" + Concept("Fetal Biometry") + "\n" + Sequence("0040,a730",
-            Num("Biparietal Diameter", "45.2", "mm"), Num("Femur Length", "30", "mm"), Num("Cephalic Index", "80", "%"))))).exitCode);
-        Assert.Equal(new[] { "Biparietal Diameter", "Femur Length" }, measurements.Keys.Cast<string>().OrderBy(k => k));
+            Concept("Report") + "\n" + Sequence("0040,a730", "(0040,a040) CS [IMAGE]", "(0040,a040) CS [CONTAINER]\n" + Concept("Fetal Biometry") + "\n" +
+            Sequence("0040,a730", "(0040,a040) CS [NUM]\n" + Concept("Head Circumference") + "\n" + Sequence("0040,a300"), Num("Biparietal Diameter", "45.2", "mm"), Num("Femur Length", "30", "mm"), Num("Cephalic Index", "80", "%"))))).exitCode);
+        Assert.Equal(new[] { "Biparietal Diameter", "Femur Length", "Head Circumference" }, measurements.Keys.Cast<string>().OrderBy(k => k));
         var bpd = (Hashtable)measurements["Biparietal Diameter"];
         Assert.Equal(("45.2", "mm", "BPD"), (bpd["value"], bpd["unit"], ((List<MeasurementBoxDicom>)bpd["measureBox"])[0].Name));
+        Assert.Single(Directory.GetFiles(dir, "*.dcm"));
     }
 }

@@ -132,7 +132,7 @@ namespace Dicom
             DicomTransferSyntax.ExplicitVRBigEndian,
             DicomTransferSyntax.ImplicitVRLittleEndian
         };
-        private int imageIdx = 1;
+        private static int imageIdx;
 
         public CStoreSCP(INetworkStream stream, System.Text.Encoding fallbackEncoding, Dicom.Log.Logger log) : base(stream, fallbackEncoding, log)
         {
@@ -194,11 +194,10 @@ namespace Dicom
                     System.IO.Directory.CreateDirectory(path);
                 }
 
-                path = getNextFileName(path, imageIdx);
-                imageIdx++;
+                path = getNextFileName(path, System.Threading.Interlocked.Increment(ref imageIdx));
 
                 Lormebex.Util.Util.showErrorIfDebug("path=" + path);
-                DicomPixelData pixeldata = DicomPixelData.Create(request.Dataset, false);
+                DicomPixelData pixeldata = request.Dataset.Contains(DicomTag.PixelData) ? DicomPixelData.Create(request.Dataset, false) : null;
                 try
                 {
 
@@ -209,6 +208,7 @@ namespace Dicom
                 catch (Exception e)
                 {
                     Lormebex.Util.Util.showErrorIfDebug(e);
+                    throw;
                 }
                 try
                 {
@@ -240,7 +240,7 @@ namespace Dicom
                     }
                 }
                     Lormebex.Util.Util.showErrorIfDebug("convert to jpg:" + path + ".jpg");
-                    if (pixeldata.NumberOfFrames > 1)
+                    if (pixeldata != null && pixeldata.NumberOfFrames > 1)
                     {
                         createAvi(path + ".avi", request.Dataset);
                     }
@@ -249,6 +249,7 @@ namespace Dicom
             catch (Exception e)
             {
                 Lormebex.Util.Util.showErrorIfDebug(e);
+                return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
             }
             if (UserState is Server)
             {
@@ -272,6 +273,7 @@ namespace Dicom
                 {
                     DicomXML.WriteToXml(item);
 
+                    if (item.Contains(DicomTag.ConceptNameCodeSequence))
                     foreach (DicomDataset codeSequence in item.Get<DicomSequence>(DicomTag.ConceptNameCodeSequence))
                     {
                         if (codeSequence.Contains(DicomTag.CodeMeaning))
@@ -323,7 +325,7 @@ namespace Dicom
             {
                 DicomSequence seqMeasuredDataSet = item.Get<DicomSequence>(DicomTag.MeasuredValueSequence);
                 int itemMeasuredCount = seqMeasuredDataSet.Items.Count;
-                DicomDataset itemMeasured = seqMeasuredDataSet.Items[0];
+                DicomDataset itemMeasured = itemMeasuredCount > 0 ? seqMeasuredDataSet.Items[0] : new DicomDataset();
                 if (itemMeasured.Contains(DicomTag.NumericValue))
                 {
                     returnValue += itemMeasured.Get<string>(DicomTag.NumericValue);
