@@ -153,24 +153,9 @@ namespace Dicom
             StringBuilder sb = new StringBuilder();
             sb.Append(DateTime.Now.ToString("yy_MM_dd_HH_mm_ss"));
             sb.Append("_");
+            sb.Append(number.ToString("000"));
 
-
-            String result = "";
-
-
-
-            String baseStr = sb.ToString();
-
-
-            StringBuilder sbIdx = new StringBuilder(baseStr);
-
-            sbIdx.Append(number.ToString("000"));
-
-            result = sbIdx.ToString();
-
-            result = System.IO.Path.Combine(dir, result);
-
-            return result;
+            return System.IO.Path.Combine(dir, sb.ToString());
         }
         public DicomCStoreResponse OnCStoreRequest(DicomCStoreRequest request)
         {
@@ -225,10 +210,7 @@ namespace Dicom
                         ProcessStartInfo startInfoBmp = new ProcessStartInfo();
 
                         startInfoBmp.FileName = "./dcmtk/dcm2img.exe";
-                        String fileIn = path + ".dcm";
-                        String filePath = path + ".jpg";
-                        String argCon = "\"" + fileIn + "\"" + " \"" + filePath + "\"";
-                        startInfoBmp.Arguments = argCon;
+                        startInfoBmp.Arguments = "\"" + path + ".dcm\" \"" + path + ".jpg\"";
                         startInfoBmp.CreateNoWindow = true;
                         startInfoBmp.UseShellExecute = false;
 
@@ -286,8 +268,8 @@ namespace Dicom
 
                                 Hashtable measurement = new Hashtable();
                                 measurement.Add("name", meaning);
-                                measurement.Add("value", findings.GetValue(0).ToString());
-                                measurement.Add("unit", findings.GetValue(1).ToString());
+                                measurement.Add("value", findings[0]);
+                                measurement.Add("unit", findings[1]);
                                 measurement.Add("measureBox", MeasurementsBoxDicom.MeasurementsCapture[meaning]);
 
                                 if (!measurements.ContainsKey(meaning))
@@ -309,7 +291,7 @@ namespace Dicom
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -333,7 +315,6 @@ namespace Dicom
                 if (itemMeasured.Contains(DicomTag.MeasurementUnitsCodeSequence))
                 {
                     DicomSequence seqMeasuredUnitsDataSet = itemMeasured.Get<DicomSequence>(DicomTag.MeasurementUnitsCodeSequence);
-                    int itemMeasuredUnitsCount = seqMeasuredUnitsDataSet.Items.Count;
                     DicomDataset itemMeasuredUnit = seqMeasuredUnitsDataSet.Items[0];
                     if (itemMeasuredUnit.Contains(DicomTag.CodeMeaning))
                     {
@@ -383,7 +364,6 @@ namespace Dicom
 
             var mLockBitmap = bitmap.LockBits(new Rectangle(0, 0, imwidth, imheight),ImageLockMode.WriteOnly, pixelFormat);
             var ptr = mLockBitmap.Scan0;
-            var numBytes = mLockBitmap.Stride;
             Marshal.Copy(byteIn, 0, ptr, byteIn.Length);
             bitmap.UnlockBits(mLockBitmap);
             return bitmap;
