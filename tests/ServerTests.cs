@@ -93,6 +93,10 @@ public class ServerTests : IDisposable
         server.ServerListen(port, "LORMEBEX", dir);
         string jpeg = Path.GetTempFileName();
         Assert.Equal(0, Run("dcmcjpeg", "+eb " + Image("1.2.3.4", 8, 8, 1) + " " + jpeg).exitCode);
+        // Offered no JPEG syntax, storescu aborts; the association must close then, not at dcmtk's 30 s timeout.
+        var clock = Stopwatch.StartNew();
+        Assert.NotEqual(0, Store(jpeg).exitCode);
+        Assert.InRange(clock.Elapsed.TotalSeconds, 0, 10);
         Assert.Equal(0, Store("-xy", jpeg).exitCode);
         string saved = Directory.GetFiles(dir, "*.dcm").Single();
         Assert.Contains("=JPEGBaseline", Run("dcmdump", "+P TransferSyntaxUID " + saved).output);

@@ -329,7 +329,11 @@ namespace Dicom.Network
                     byte[] header = Read(6), b = Read(BigEndian(header, 2, 4));
                     if (header[0] == 1) provider.OnReceiveAssociationRequestAsync(Associate(b)).Wait();
                     else if (header[0] == 5) provider.OnReceiveAssociationReleaseRequestAsync().Wait();
-                    else if (header[0] == 7) provider.OnReceiveAbort((DicomAbortSource)b[2], (DicomAbortReason)b[3]);
+                    else if (header[0] == 7)
+                    {
+                        provider.OnReceiveAbort((DicomAbortSource)b[2], (DicomAbortReason)b[3]);
+                        done = true;
+                    }
                     else if (header[0] == 4)
                         for (int p = 0; p < b.Length; p += 4 + BigEndian(b, p, 4))
                         {
